@@ -1,7 +1,5 @@
-using Engage.Core.Data.Sql.Implementation;
 using Engage.Core.Globals;
 using Engage.Core.Helpers;
-using Engage.Core.SignalR;
 using Newtonsoft.Json;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -58,8 +56,8 @@ namespace Engage.Core.Data.Shared
       // With the default two-minute duration, a fetch at 10:00:00 is reused until 10:02:00; the
       // next call after that refetches.
       var expires = LastOutageRecordRetrieval.Add(Config.PlannedOutageCacheDuration);
-      // A cache hit returns all cached records unfiltered, while a fresh fetch returns only those
-      // matching the configured or requested features.
+      // Cached or freshly fetched, only the records matching the configured or requested features
+      // are returned.
       if (DateTimeOffset.Now > expires)
       {
         var serializationType = SerializationType.MsgPack;
@@ -86,10 +84,6 @@ namespace Engage.Core.Data.Shared
 
         results = SerializationHelper.Deserialize<List<PlannedOutageRecord>>(responseText, serializationType);
         OutageRecords = results;
-      }
-      else
-      {
-        return OutageRecords;
       }
       // A record is kept if its feature is in either the global configuration list or this call's
       // list.

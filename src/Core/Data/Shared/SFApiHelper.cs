@@ -14,8 +14,8 @@ namespace Engage.Core.Data.Shared;
 public class SFApiHelper
 {
     /// <summary>
-    /// Json maps to "/json", Xml and DataContract both map to "/xml", and Unknown or any other
-    /// value adds nothing to the URL.
+    /// Json maps to "/json", Xml and DataContract both map to "/xml", MsgPack maps to "/msgpack",
+    /// and Unknown or any other value adds nothing to the URL.
     /// </summary>
     public static string GetSerializationPath(SerializationType serializationType)
     {
@@ -26,6 +26,8 @@ public class SFApiHelper
             case SerializationType.Xml:
             case SerializationType.DataContract:
                 return "/xml";
+            case SerializationType.MsgPack:
+                return "/msgpack";
             default:
                 return string.Empty;
         }
@@ -142,6 +144,8 @@ public class SFApiHelper
             case SerializationType.Xml:
             case SerializationType.DataContract:
                 return "application/xml";
+            case SerializationType.MsgPack:
+                return "application/x-msgpack";
             default:
                 throw new InvalidOperationException($"Header value cannot be determined for type {serializationType}");
         }

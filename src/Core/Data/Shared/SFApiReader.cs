@@ -1,7 +1,5 @@
 using Engage.Core.Globals;
 using Engage.Core.Helpers;
-using Engage.Core.Settings;
-using Engage.Core.SignalR;
 using System.Collections;
 using System.Collections.Concurrent;
 

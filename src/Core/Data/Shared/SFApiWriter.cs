@@ -1,6 +1,4 @@
 using Engage.Core.Helpers;
-using Engage.Core.Settings;
-using Engage.Core.SignalR;
 using System.Collections.Concurrent;
 
 namespace Engage.Core.Data.Shared

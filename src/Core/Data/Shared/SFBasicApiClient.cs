@@ -281,8 +281,6 @@ namespace Engage.Core.Data.Shared
                 url,
                 new List<PlannedOutageFeature>(),
                 serializationType,
-                getMasterIfNoInfo: false,
-                requestContainsPlannedOutageDetails: false,
                 bypassPlannedOutageCheck: true)
                 ?? new List<PlannedOutageRecord>();
         }
@@ -307,8 +305,6 @@ namespace Engage.Core.Data.Shared
                 url,
                 new List<PlannedOutageFeature>(),
                 serializationType,
-                getMasterIfNoInfo: false,
-                requestContainsPlannedOutageDetails: false,
                 bypassPlannedOutageCheck: true)
                 ?? new List<PlannedOutageRecord>();
         }
@@ -325,8 +321,6 @@ namespace Engage.Core.Data.Shared
                 url,
                 new List<PlannedOutageFeature>(),
                 serializationType,
-                getMasterIfNoInfo: false,
-                requestContainsPlannedOutageDetails: false,
                 bypassPlannedOutageCheck: true)
                 ?? new PlannedOutageRecord();
         }

@@ -92,9 +92,9 @@ public static class SFRepos
             }
         }
 
-        // isCacheOn is not passed to the constructor here, so on first setup the new repository
-        // keeps whatever its constructor defaults to.
+        // isCacheOn is not a constructor argument, so it is set on the new repository once built.
         var newRepo = new RepoWithCaching<TModel>(new SFApiReader<TModel>(), new SFApiWriter<TModel>(), new SFApiDeleter<TModel>(), cacheDuration, defaultShouldUseCacheForIndividualGet);
+        newRepo.IsCacheOn = isCacheOn;
         // The add/update pair is not atomic with the TryGetValue above, so two threads setting up
         // the same type at once can each build a repository. The last one stored wins, but both
         // get registered as data readers.
