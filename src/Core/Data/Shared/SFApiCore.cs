@@ -270,7 +270,7 @@ namespace Engage.Core.Data.Shared
         }
       }
       // Any other status, or a null response from a blocked write or locked API, is marked fatal
-      // so the caller throws.
+      // so the caller throws; a retry that succeeded also lands here, and the caller reads it.
       return new ApiReponseInfo()
       {
         IsFatalError = true,
@@ -317,27 +317,30 @@ namespace Engage.Core.Data.Shared
       TModel result = GetDefaultResult<TModel>(createIfNull);
       HttpResponseMessage response = await ExecuteAndGetHttpResponse(method, url, body, outageChecks, serializationType, 0, isGetActuallyWrite, bypassPlannedOutageCheck);
 
-      if (response != null && response.IsSuccessStatusCode)
-      {
-        var responseText = await response.Content.ReadAsStringAsync();
-        if (string.IsNullOrEmpty(responseText))
-        {
-          return result;
-        }
-        else
-        {
-          result = SerializationHelper.Deserialize<TModel>(responseText, serializationType);
-          return result;
-        }
-      }
-      else
+      if (response == null || !response.IsSuccessStatusCode)
       {
         // The retry reruns the whole request, including outage checks, token lookup and audit,
         // with the new try number.
         var checkAccessResult = await CheckAccess(response, tryCount => ExecuteAndGetHttpResponse(method, url, body, outageChecks, serializationType, tryCount, isGetActuallyWrite, bypassPlannedOutageCheck));
         if (!checkAccessResult.IsFatalError)
           return result;
-        result = await ThrowInvalidOperationErrorBecauseOfFailure<TModel>(response);
+        // A retry that succeeded after authentication is read like a first success.
+        response = checkAccessResult.Reponse;
+        if (response == null || !response.IsSuccessStatusCode)
+        {
+          result = await ThrowInvalidOperationErrorBecauseOfFailure<TModel>(response);
+          return result;
+        }
+      }
+
+      var responseText = await response.Content.ReadAsStringAsync();
+      if (string.IsNullOrEmpty(responseText))
+      {
+        return result;
+      }
+      else
+      {
+        result = SerializationHelper.Deserialize<TModel>(responseText, serializationType);
         return result;
       }
     }
