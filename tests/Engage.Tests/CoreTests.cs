@@ -129,6 +129,12 @@ public class CoreTests
         var noHandler = await Assert.ThrowsAsync<InvalidOperationException>(() => client.GetMyRolesAsync());
         Assert.Contains("HandleNotAuthenticated", noHandler.Message);
 
+        token = user.Id.ToString();
+        client = StandInHost.Setup(config => config.GetBearerToken = () => Task.FromResult(token));
+        Assert.Equal(user.Id, (await client.GetMyUserInfoAsync()).User.Id);
+        token = string.Empty;
+        await Assert.ThrowsAsync<InvalidOperationException>(() => client.GetMyUserInfoAsync());
+
         var forbidden = await Assert.ThrowsAsync<InvalidOperationException>(() => client.Core.CheckAccess(new HttpResponseMessage(HttpStatusCode.Forbidden)));
         Assert.Contains("permissions", forbidden.Message);
         Assert.True((await client.Core.CheckAccess(null)).IsFatalError);

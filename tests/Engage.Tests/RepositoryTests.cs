@@ -104,6 +104,7 @@ public class RepositoryTests
         Assert.Single(await SFRepos.GetFilteredAsync<UserInviteRecord>(i => i.Id == invite.Id));
         Assert.Single((await SFRepos.GetPageAsync<UserInviteRecord>(i => i.Id == other.Id, pageSize: 5)).Results);
         Assert.IsType<UserInviteRecord>(await SFRepos.GetObjectAsync(typeof(UserInviteRecord), invite.Id));
+        Assert.Null(await SFRepos.GetObjectAsync(typeof(ChildJourney), invite.Id));
 
         SFRepos.SetIsCacheOnForAllRepos(false);
         Assert.False(SFRepos.GetCacheControl(typeof(UserInviteRecord)).IsCacheOn);
@@ -127,7 +128,7 @@ public class RepositoryTests
     }
 
     [Fact]
-    public async Task CachedReader_CopiesFreshFetches_AndReturnsCachedInstancesOnHits()
+    public async Task CachedReader_CopiesFreshFetches_AndCachedHits()
     {
         var reader = new CountingReader();
         var user = reader.Add();
@@ -136,7 +137,8 @@ public class RepositoryTests
         var fetched = await cache.GetAsync(user.Id, true);
         Assert.NotSame(user, fetched);
         Assert.Equal(user.Id, fetched.Id);
-        Assert.Same(user, await cache.GetAsync(user.Id, true));
+        (await cache.GetAsync(user.Id, true)).JobTitle = "changed by a caller";
+        Assert.Null((await cache.GetAsync(user.Id, true)).JobTitle);
         Assert.Equal(1, reader.Gets);
         await cache.GetAsync(user.Id, false);
         Assert.Equal(2, reader.Gets);
@@ -186,9 +188,12 @@ public class RepositoryTests
         var cache = new CachedDataReaderWithCloning<SFUser>(reader) { ShouldPrimeCacheOnIndividualCacheMiss = true };
 
         Assert.Null(await cache.GetAsync(Guid.NewGuid()));
-        Assert.Same(user, await cache.GetAsync(user.Id, true));
+        cache.ClearCache();
+        var primed = await cache.GetAsync(user.Id);
+        Assert.NotSame(user, primed);
+        Assert.Equal(user.Id, primed.Id);
         Assert.Equal(0, reader.Gets);
-        Assert.Equal(1, reader.GetAlls);
+        Assert.Equal(2, reader.GetAlls);
     }
 
     [Fact]

@@ -4,7 +4,7 @@ namespace Engage.Core.Data.Shared
     using System.Collections.Concurrent;
 
     /// <summary>
-    /// Time-limited cache over a data reader; GetAllAsync and freshly fetched single items are
+    /// Time-limited cache over a data reader; GetAllAsync and single items, fetched or cached, are
     /// returned as deep copies.
     /// </summary>
     public class CachedDataReaderWithCloning<TModel> : IDataReader<TModel>, IDataObjectReader, IDataCache<TModel>, IDataCache, ICacheControl where TModel : IGloballyUnique
@@ -129,9 +129,8 @@ namespace Engage.Core.Data.Shared
 
                     if (cachedModelFound && cacheValue != null)
                     {
-                        // A cache hit returns the cached instance itself, not a copy, so caller
-                        // changes reach the cache.
-                        return cacheValue.Model;
+                        // A cache hit returns a copy, so caller changes do not reach the cache.
+                        return cacheValue.Model.DeepClone();
                     }
                     else
                     {
@@ -147,7 +146,7 @@ namespace Engage.Core.Data.Shared
                             cachedModelFound = Cache.TryGetValue(id, out cacheValue);
                             if (cachedModelFound && cacheValue != null)
                             {
-                                return cacheValue.Model;
+                                return cacheValue.Model.DeepClone();
                             }
                             // After a full reload the item is taken as absent, and the base reader
                             // is not queried for it.

@@ -202,7 +202,8 @@ namespace Engage.Core.Data.Shared
     }
 
     /// <summary>
-    /// Returns an HttpClient with the bearer token applied.
+    /// Returns an HttpClient with the bearer token applied. Without a GetClient it is a new client
+    /// over the shared handler, so one caller's token never reaches another's requests.
     /// </summary>
     public async Task<HttpClient> GetClientWithBearerToken()
     {
@@ -210,7 +211,7 @@ namespace Engage.Core.Data.Shared
       if (Config.GetClient != null)
         client = await Config.GetClient();
       else
-        client = SharedHttpClient.Client;
+        client = new HttpClient(SharedHttpClient.Handler, false);
 
       string token = string.Empty;
       if (Config.GetBearerToken != null)

@@ -42,12 +42,12 @@ public static class SFRepos
 
     /// <summary>
     /// Non-generic lookup by runtime type. It does not auto-create a repository, so a type never
-    /// set up yields a null reader here.
+    /// set up yields a null reader here, and null is returned.
     /// </summary>
     public static Task<object?> GetObjectAsync(System.Type type, System.Guid id, bool shouldUseCacheForIndividualGet = false)
     {
         var objectReader = GetObjectReader(type);
-        return objectReader.GetObjectAsync(id, shouldUseCacheForIndividualGet);
+        return objectReader?.GetObjectAsync(id, shouldUseCacheForIndividualGet) ?? Task.FromResult<object?>(null);
     }
 
     public static async Task<List<TModel>> GetFilteredAsync<TModel>(System.Linq.Expressions.Expression<System.Func<TModel, bool>> predicate) where TModel : IGloballyUnique, IVersionable
@@ -75,8 +75,10 @@ public static class SFRepos
     /// <summary>
     /// Calling this again for a type already registered only updates the cache settings on the
     /// existing repository. Its cached contents are kept and it is not registered as a data reader
-    /// a second time.
+    /// a second time. Setups run one at a time, so a type gets one repository even when first used
+    /// by several threads at once.
     /// </summary>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
     public static IRepoWithCaching<TModel> SetupRepo<TModel>(System.TimeSpan cacheDuration, bool isCacheOn = true, bool defaultShouldUseCacheForIndividualGet = false) where TModel : IGloballyUnique, IVersionable
     {
         if (Repos.TryGetValue(typeof(TModel), out var existingValue))
@@ -95,9 +97,6 @@ public static class SFRepos
         // isCacheOn is not a constructor argument, so it is set on the new repository once built.
         var newRepo = new RepoWithCaching<TModel>(new SFApiReader<TModel>(), new SFApiWriter<TModel>(), new SFApiDeleter<TModel>(), cacheDuration, defaultShouldUseCacheForIndividualGet);
         newRepo.IsCacheOn = isCacheOn;
-        // The add/update pair is not atomic with the TryGetValue above, so two threads setting up
-        // the same type at once can each build a repository. The last one stored wins, but both
-        // get registered as data readers.
         Repos.AddOrUpdate(typeof(TModel), newRepo, (id, oldValue) => newRepo);
         DataReaders.RegisterDataReader(newRepo);
 
