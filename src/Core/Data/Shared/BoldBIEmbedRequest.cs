@@ -1,7 +1,5 @@
 namespace Engage.Core.Data.Shared
 {
-    using Engage.Core.Data.Shared;
-
     /// <summary>
     /// Request body carrying the dashboard embed query string and the server API URL to call.
     /// </summary>
