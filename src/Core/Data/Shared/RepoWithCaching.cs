@@ -253,14 +253,13 @@ namespace Engage.Core.Data.Shared
             var paged = skipped.Take(pageSize);
             // This enumerates the ordered results again to see whether anything follows this page.
             var hasMoreResults = skipped.Skip(pageSize).Any();
-            var pageResult = new PageResult<TModel>
+            return new PageResult<TModel>
             {
                 Results = paged.ToList(),
                 PageNumber = pageNumber,
                 PageSize = pageSize,
                 HasMoreResults = hasMoreResults,
             };
-            return pageResult;
         }
 
         #endregion

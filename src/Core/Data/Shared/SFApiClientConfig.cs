@@ -132,8 +132,7 @@ namespace Engage.Core.Data.Shared
       var folder = FileSystemHelper.GetLocalFolder();
       var basePath = Path.Combine(folder, "Engage", "ApiAudits");
       FileSystemHelper.EnsureDirectoryExists(basePath);
-      var auditPath = Path.Combine(basePath, fileName);
-      return auditPath;
+      return Path.Combine(basePath, fileName);
     }
   }
 }

@@ -165,19 +165,16 @@ namespace Engage.Core.Data.Shared
       if (isReadOnly && Config.ShouldThrowWhenWriteAttemptedInReadOnlyMode)
         throw new Exception("Api is in read only mode. Only read operations are allowed");
 
-      var isAllowed = !isReadOnly;
-      return isAllowed;
+      return !isReadOnly;
     }
 
     private async Task AddPreAudit(string url, string id, HttpMethod method)
     {
-      var text = $"{method}\t{url}\tId:{id}\tPre-Op";
-      await WriteAudit(text);
+      await WriteAudit($"{method}\t{url}\tId:{id}\tPre-Op");
     }
     private async Task AddPostAudit(string url, string id, HttpMethod method, string responseCode)
     {
-      var text = $"{method}\t{url}\tId:{id}\tPost-Op\t{responseCode}";
-      await WriteAudit(text);
+      await WriteAudit($"{method}\t{url}\tId:{id}\tPost-Op\t{responseCode}");
     }
 
     private async Task WriteAudit(string text)
@@ -283,32 +280,27 @@ namespace Engage.Core.Data.Shared
     {
       path = ApiRoot + "/" + path;
       path = this.ApplySerializationToUrl(path, serializationType);
-      var response = await ExecuteGet<TModel>(path, outageChecks, serializationType, bypassPlannedOutageCheck: bypassPlannedOutageCheck);
-      return response;
+      return await ExecuteGet<TModel>(path, outageChecks, serializationType, bypassPlannedOutageCheck: bypassPlannedOutageCheck);
     }
 
     internal async Task<TModel> ExecuteGet<TModel>(string url, List<PlannedOutageFeature> outageChecks, SerializationType serializationType, bool createIfNull = false, bool isGetActuallyWrite = false, bool bypassPlannedOutageCheck = false)
     {
-      var response = await this.ExecuteAndGetResponse<TModel>(HttpMethod.Get, url, null, outageChecks, serializationType, createIfNull, isGetActuallyWrite: isGetActuallyWrite, bypassPlannedOutageCheck: bypassPlannedOutageCheck);
-      return response;
+      return await this.ExecuteAndGetResponse<TModel>(HttpMethod.Get, url, null, outageChecks, serializationType, createIfNull, isGetActuallyWrite: isGetActuallyWrite, bypassPlannedOutageCheck: bypassPlannedOutageCheck);
     }
 
     internal async Task<TModel> ExecuteGetWithBody<TModel>(string url, object bodyContent, List<PlannedOutageFeature> outageChecks, SerializationType serializationType, bool createIfNull = false, bool isGetActuallyWrite = false, bool bypassPlannedOutageCheck = false)
     {
-      var response = await this.ExecuteAndGetResponse<TModel>(HttpMethod.Get, url, bodyContent, outageChecks, serializationType, createIfNull, isGetActuallyWrite: isGetActuallyWrite, bypassPlannedOutageCheck: bypassPlannedOutageCheck);
-      return response;
+      return await this.ExecuteAndGetResponse<TModel>(HttpMethod.Get, url, bodyContent, outageChecks, serializationType, createIfNull, isGetActuallyWrite: isGetActuallyWrite, bypassPlannedOutageCheck: bypassPlannedOutageCheck);
     }
 
     internal async Task<TModel> ExecuteDelete<TModel>(string url, List<PlannedOutageFeature> outageChecks, SerializationType serializationType, bool createIfNull = false)
     {
-      var response = await this.ExecuteAndGetResponse<TModel>(HttpMethod.Delete, url, null, outageChecks, serializationType, createIfNull);
-      return response;
+      return await this.ExecuteAndGetResponse<TModel>(HttpMethod.Delete, url, null, outageChecks, serializationType, createIfNull);
     }
 
     internal async Task<TModel> ExecutePost<TModel>(string url, object content, List<PlannedOutageFeature> outageChecks, SerializationType serializationType, bool createIfNull = false)
     {
-      var response = await this.ExecuteAndGetResponse<TModel>(HttpMethod.Post, url, content, outageChecks, serializationType, createIfNull);
-      return response;
+      return await this.ExecuteAndGetResponse<TModel>(HttpMethod.Post, url, content, outageChecks, serializationType, createIfNull);
     }
 
     internal async Task<TModel> ExecuteAndGetResponse<TModel>(HttpMethod method, string url, object body, List<PlannedOutageFeature> outageChecks, SerializationType serializationType,

@@ -47,12 +47,11 @@ namespace Engage.Core.Data.Shared
             {
                 isSuccess = await SFBasicApi.Client.DeleteAsync<TModel>(id, this.OutageFeaturesToCheck);
             }
-            var operationResult = new OperationResult<TModel>
+            return new OperationResult<TModel>
             {
                 IsSuccess = isSuccess,
                 Model = oldModel
             };
-            return operationResult;
         }
         public async Task<OperationResult<TModel>> DeleteAsync(TModel model)
         {

@@ -33,14 +33,12 @@ namespace Engage.Core.Data.Shared
 
     public async Task<IEnumerable<TModel>> GetAllAsync()
     {
-      var results = await SFBasicApi.Client.GetAllAsync<TModel>(OutageFeaturesToCheck, SerializationType.MsgPack);
-      return results;
+      return await SFBasicApi.Client.GetAllAsync<TModel>(OutageFeaturesToCheck, SerializationType.MsgPack);
     }
 
     public async Task<IEnumerable<object>> GetAllObjectsAsync()
     {
-      IEnumerable<object> objects = (await GetAllAsync()).Cast<object>();
-      return objects;
+      return (await GetAllAsync()).Cast<object>();
     }
 
     public async Task<TModel> GetAsync(Guid id)
@@ -54,13 +52,11 @@ namespace Engage.Core.Data.Shared
         if (typeof(TModel) == typeof(SFUser) || typeof(TModel) == typeof(BusinessEntity))
           return default(TModel);
       }
-      var results = await SFBasicApi.Client.GetAsync<TModel>(id, OutageFeaturesToCheck, SerializationType.MsgPack);
-      return results;
+      return await SFBasicApi.Client.GetAsync<TModel>(id, OutageFeaturesToCheck, SerializationType.MsgPack);
     }
     public async Task<object> GetObjectAsync(Guid id)
     {
-      object model = await GetAsync(id);
-      return model;
+      return await GetAsync(id);
     }
   }
 }

@@ -28,12 +28,11 @@ namespace Engage.Core.Data.Shared
       // IsSuccess is always true here; a failed request surfaces as an exception from the client
       // instead of a false result.
       var result = await SFBasicApi.Client.AddOrUpdateAsync(model, OutageFeaturesToCheck, SerializationType.MsgPack);
-      OperationResult<TModel> operationResult = new OperationResult<TModel>()
+      return new OperationResult<TModel>()
       {
         IsSuccess = true,
         Model = result
       };
-      return operationResult;
     }
   }
 }

@@ -136,8 +136,7 @@ public static class SFRepos
         {
             if (value != null)
             {
-                var repo = value;
-                return repo;
+                return value;
             }
         }
 

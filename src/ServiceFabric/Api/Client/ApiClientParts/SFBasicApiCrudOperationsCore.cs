@@ -139,8 +139,7 @@ public class SFBasicApiCrudOperationsCore
     /// </summary>
     public Task<List<TArchive>> GetRevisionDeletesAsync<TArchive, TModel>(List<PlannedOutageFeature>? outageChecks = null, SerializationType serializationType = SerializationType.None) where TModel : IGloballyUnique
     {
-        var modelType = typeof(TModel);
-        return GetRevisionDeletesAsync<TArchive>(modelType, outageChecks, serializationType);
+        return GetRevisionDeletesAsync<TArchive>(typeof(TModel), outageChecks, serializationType);
     }
 
     public async Task<List<TArchive>> GetRevisionDeletesAsync<TArchive>(Type modelType, List<PlannedOutageFeature>? outageChecks = null, SerializationType serializationType = SerializationType.None) 
@@ -154,8 +153,7 @@ public class SFBasicApiCrudOperationsCore
 
     public Task<List<TArchive>> GetRevisionHistoryAsync<TArchive, TModel>(Guid id, List<PlannedOutageFeature>? outageChecks = null, SerializationType serializationType = SerializationType.None) where TModel : IGloballyUnique
     {
-        var modelType = typeof(TModel);
-        return GetRevisionHistoryAsync<TArchive>(modelType, id, outageChecks, serializationType);
+        return GetRevisionHistoryAsync<TArchive>(typeof(TModel), id, outageChecks, serializationType);
     }
 
     public async Task<List<TArchive>> GetRevisionHistoryAsync<TArchive>(Type modelType, Guid id, List<PlannedOutageFeature>? outageChecks = null, SerializationType serializationType = SerializationType.None)

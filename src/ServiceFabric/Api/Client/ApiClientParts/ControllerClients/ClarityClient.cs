@@ -28,10 +28,10 @@ namespace Engage.ServiceFabric.Api.Client.ApiClientParts.ControllerClients
             // The serialization choice is applied to the URL as well as the request, so the server
             // answers in the format the client will deserialize.
             url = Core.ApplySerializationToUrl(url, serializationType);
-            var itemsTask = await Core.ExecuteGet<List<LocalizationKeyValues>?>(url, outageChecks, serializationType);
             // A missing or null response body becomes an empty list, so callers never receive
             // null.
-            return itemsTask is not null ? itemsTask : new List<LocalizationKeyValues>();
+            return await Core.ExecuteGet<List<LocalizationKeyValues>?>(url, outageChecks, serializationType)
+                ?? new List<LocalizationKeyValues>();
         }
 
         //This method is for those calls that need to be made by using the GET method but must pass an object into the body
@@ -39,16 +39,14 @@ namespace Engage.ServiceFabric.Api.Client.ApiClientParts.ControllerClients
         {
             var url = Core.ApiRoot + "/api/Clarity/LogUserEvent";
             url = Core.ApplySerializationToUrl(url, serializationType);
-            var result = await Core.ExecuteGetWithBody<bool>(url, record, outageChecks, serializationType);
-            return result;
+            return await Core.ExecuteGetWithBody<bool>(url, record, outageChecks, serializationType);
         }
 
         public async Task<bool> LogUserEvent(UserBehaviorRecord record, List<PlannedOutageFeature> outageChecks = null, SerializationType serializationType = SerializationType.NotSet)
         {
             var url = Core.ApiRoot + "/api/Clarity/LogUserEvent";
             url = Core.ApplySerializationToUrl(url, serializationType);
-            var result = await Core.ExecutePost<bool>(url, record, outageChecks, serializationType);
-            return result;
+            return await Core.ExecutePost<bool>(url, record, outageChecks, serializationType);
         }
 
         public async Task<bool> AcceptTerms(List<PlannedOutageFeature> outageChecks = null, SerializationType serializationType = SerializationType.NotSet)
@@ -59,8 +57,7 @@ namespace Engage.ServiceFabric.Api.Client.ApiClientParts.ControllerClients
             url = Core.ApplySerializationToUrl(url, serializationType);
             // The body is an empty string; the server must work out whose terms to accept from the
             // caller's credentials.
-            var result = await Core.ExecutePost<bool>(url, "", outageChecks, serializationType);
-            return result;
+            return await Core.ExecutePost<bool>(url, "", outageChecks, serializationType);
         }
 
         public async Task<SFUserView?> GetMyUserView(SFUserViewRequest viewRequest, bool skipHandleNoAuth = false, List<PlannedOutageFeature> outageChecks = null, SerializationType serializationType = SerializationType.NotSet)
@@ -90,10 +87,10 @@ namespace Engage.ServiceFabric.Api.Client.ApiClientParts.ControllerClients
                 return null;
             }
 
-            var itemsTask = await Core.ExecutePost<SFUserView?>(url, viewRequest, outageChecks, serializationType);
             // Through the normal path a null result becomes an empty SFUserView, so only the
             // skipHandleNoAuth path can return null.
-            return itemsTask is not null ? itemsTask : new SFUserView();
+            return await Core.ExecutePost<SFUserView?>(url, viewRequest, outageChecks, serializationType)
+                ?? new SFUserView();
         }
 
         public async Task<SFUserView> GetUserView(Guid userId, SFUserViewRequest viewRequest, List<PlannedOutageFeature> outageChecks = null, SerializationType serializationType = SerializationType.NotSet)
@@ -103,8 +100,8 @@ namespace Engage.ServiceFabric.Api.Client.ApiClientParts.ControllerClients
 
             var url = $"{Core.ApiRoot}/api/Clarity/GetUserView?userId={userId}";
             url = Core.ApplySerializationToUrl(url, serializationType);
-            var itemsTask = await Core.ExecutePost<SFUserView?>(url, viewRequest, outageChecks, serializationType);
-            return itemsTask is not null ? itemsTask : new SFUserView();
+            return await Core.ExecutePost<SFUserView?>(url, viewRequest, outageChecks, serializationType)
+                ?? new SFUserView();
         }
 
         public async Task<List<SFUserView>> GetUserViewsForAccount(Guid accountId, SFUserViewRequest viewRequest, List<PlannedOutageFeature> outageChecks = null, SerializationType serializationType = SerializationType.NotSet)
@@ -114,8 +111,8 @@ namespace Engage.ServiceFabric.Api.Client.ApiClientParts.ControllerClients
 
             var url = $"{Core.ApiRoot}/api/Clarity/GetUserViewsForAccount?accountId={accountId}";
             url = Core.ApplySerializationToUrl(url, serializationType);
-            var itemsTask = await Core.ExecutePost<List<SFUserView>?>(url, viewRequest, outageChecks, serializationType);
-            return itemsTask is not null ? itemsTask : new List<SFUserView>();
+            return await Core.ExecutePost<List<SFUserView>?>(url, viewRequest, outageChecks, serializationType)
+                ?? new List<SFUserView>();
         }
 
         public async Task<List<ListRecordItem>> GetUserJobTitles(List<PlannedOutageFeature> outageChecks = null, SerializationType serializationType = SerializationType.NotSet)
@@ -125,8 +122,8 @@ namespace Engage.ServiceFabric.Api.Client.ApiClientParts.ControllerClients
 
             var url = Core.ApiRoot + "/api/Clarity/GetUserJobTitles";
             url = Core.ApplySerializationToUrl(url, serializationType);
-            var itemsTask = await Core.ExecuteGet<List<ListRecordItem>?>(url, outageChecks, serializationType);
-            return itemsTask is not null ? itemsTask : new List<ListRecordItem>();
+            return await Core.ExecuteGet<List<ListRecordItem>?>(url, outageChecks, serializationType)
+                ?? new List<ListRecordItem>();
         }
 
         public async Task<string> GetImageLibraryUrl(Guid imageId, List<PlannedOutageFeature> outageChecks = null, SerializationType serializationType = SerializationType.NotSet)
@@ -136,8 +133,8 @@ namespace Engage.ServiceFabric.Api.Client.ApiClientParts.ControllerClients
 
             var url = $"{Core.ApiRoot}/api/Clarity/GetImageLibraryUrl?imageId={imageId}";
             url = Core.ApplySerializationToUrl(url, serializationType);
-            var itemsTask = await Core.ExecuteGet<string?>(url, outageChecks, serializationType);
-            return itemsTask is not null ? itemsTask : string.Empty;
+            return await Core.ExecuteGet<string?>(url, outageChecks, serializationType)
+                ?? string.Empty;
         }
 
         public async Task<string> GetEntityHeaderLogoUrl(Guid entityId, List<PlannedOutageFeature> outageChecks = null, SerializationType serializationType = SerializationType.NotSet)
@@ -147,8 +144,8 @@ namespace Engage.ServiceFabric.Api.Client.ApiClientParts.ControllerClients
 
             var url = $"{Core.ApiRoot}/api/Clarity/GetEntityHeaderLogoUrl?entityId={entityId}";
             url = Core.ApplySerializationToUrl(url, serializationType);
-            var itemsTask = await Core.ExecuteGet<string?>(url, outageChecks, serializationType);
-            return itemsTask is not null ? itemsTask : string.Empty;
+            return await Core.ExecuteGet<string?>(url, outageChecks, serializationType)
+                ?? string.Empty;
         }
     }
 }

@@ -22,8 +22,8 @@ namespace Engage.ServiceFabric.Api.Client.ApiClientParts.ControllerClients
         {
             var url = $"{Core.ApiRoot}/api/EngagementModule/GetPushPortal?childJourneyId={childJourneyId}";
             url = Core.ApplySerializationToUrl(url, serializationType);
-            var itemsTask = await Core.ExecuteGet<FormView?>(url, outageChecks, serializationType);
-            return itemsTask is not null ? itemsTask : new FormView();
+            return await Core.ExecuteGet<FormView?>(url, outageChecks, serializationType)
+                ?? new FormView();
         }
 
         /// <summary>
@@ -34,16 +34,15 @@ namespace Engage.ServiceFabric.Api.Client.ApiClientParts.ControllerClients
         {
             var url = $"{Core.ApiRoot}/api/EngagementModule/GetPushPortalsForEntityId?id={entityId}";
             url = Core.ApplySerializationToUrl(url, serializationType);
-            var itemsTask = await Core.ExecuteGet<PushPortalCampaignList?>(url, outageChecks, serializationType);
-            return itemsTask is not null ? itemsTask : new PushPortalCampaignList();
+            return await Core.ExecuteGet<PushPortalCampaignList?>(url, outageChecks, serializationType)
+                ?? new PushPortalCampaignList();
         }
 
         public async Task<bool> SubmitPushPortal(JourneySendView sendView, List<PlannedOutageFeature> outageChecks = null, SerializationType serializationType = SerializationType.NotSet)
         {
             var url = Core.ApiRoot + "/api/EngagementModule/SubmitPushPortal";
             url = Core.ApplySerializationToUrl(url, serializationType);
-            var result = await Core.ExecutePost<bool>(url, sendView, outageChecks, serializationType);
-            return result;
+            return await Core.ExecutePost<bool>(url, sendView, outageChecks, serializationType);
         }
 
 
@@ -51,8 +50,8 @@ namespace Engage.ServiceFabric.Api.Client.ApiClientParts.ControllerClients
         {
             var url = $"{Core.ApiRoot}/api/EngagementModule/SubscriberDataReportsByEntityId?id={entityId}";
             url = Core.ApplySerializationToUrl(url, serializationType);
-            var itemsTask = await Core.ExecuteGet<List<ReportDataSetModel>?>(url, outageChecks, serializationType);
-            return itemsTask is not null ? itemsTask : new List<ReportDataSetModel>();
+            return await Core.ExecuteGet<List<ReportDataSetModel>?>(url, outageChecks, serializationType)
+                ?? new List<ReportDataSetModel>();
         }
 
         public async Task<string> AuthorizeBoldBiReport(BoldBIEmbedRequest embedRequest, string SelectedBusinessEntityId, LocalizationLanguageCode localizationCode, SFUserViewRequest viewRequest, List<PlannedOutageFeature> outageChecks = null, SerializationType serializationType = SerializationType.NotSet)
@@ -64,8 +63,8 @@ namespace Engage.ServiceFabric.Api.Client.ApiClientParts.ControllerClients
             // value must already be safe to use in a URL; viewRequest is accepted but is not sent.
             var url = $"{Core.ApiRoot}/api/EngagementModule/AuthorizeBoldBiReport?SelectedBusinessEntityId={SelectedBusinessEntityId}&localizationLanguageCode={localizationCode}";
             url = Core.ApplySerializationToUrl(url, serializationType);
-            var itemsTask = await Core.ExecutePost<string?>(url, embedRequest, outageChecks, serializationType);
-            return itemsTask is not null ? itemsTask : string.Empty;
+            return await Core.ExecutePost<string?>(url, embedRequest, outageChecks, serializationType)
+                ?? string.Empty;
         }
 
         /// <summary>
@@ -75,8 +74,8 @@ namespace Engage.ServiceFabric.Api.Client.ApiClientParts.ControllerClients
         {
             var url = $"{Core.ApiRoot}/api/EngagementModule/IndividualRecipientReport?businessEntityId={businessEntityId}&month={month}&year={year}";
             url = Core.ApplySerializationToUrl(url, serializationType);
-            var itemsTask = await Core.ExecuteGet<IndividualRecipientReport?>(url, outageChecks, serializationType);
-            return itemsTask is not null ? itemsTask : new IndividualRecipientReport();
+            return await Core.ExecuteGet<IndividualRecipientReport?>(url, outageChecks, serializationType)
+                ?? new IndividualRecipientReport();
         }
 
         /// <summary>
@@ -87,24 +86,24 @@ namespace Engage.ServiceFabric.Api.Client.ApiClientParts.ControllerClients
         {
             var url = $"{Core.ApiRoot}/api/EngagementModule/UnmaskFirstName?traceId={traceId}";
             url = Core.ApplySerializationToUrl(url, serializationType);
-            var itemsTask = await Core.ExecuteGet<string?>(url, outageChecks, serializationType);
-            return itemsTask is not null ? itemsTask : string.Empty;
+            return await Core.ExecuteGet<string?>(url, outageChecks, serializationType)
+                ?? string.Empty;
         }
 
         public async Task<string> UnmaskPhoneNumber(Guid traceId, List<PlannedOutageFeature> outageChecks = null, SerializationType serializationType = SerializationType.NotSet)
         {
             var url = $"{Core.ApiRoot}/api/EngagementModule/UnmaskPhoneNumber?traceId={traceId}";
             url = Core.ApplySerializationToUrl(url, serializationType);
-            var itemsTask = await Core.ExecuteGet<string?>(url, outageChecks, serializationType);
-            return itemsTask is not null ? itemsTask : string.Empty;
+            return await Core.ExecuteGet<string?>(url, outageChecks, serializationType)
+                ?? string.Empty;
         }
 
         public async Task<List<ChildJourney>> GetChildJourneysByEntityId(Guid entityId, List<PlannedOutageFeature> outageChecks = null, SerializationType serializationType = SerializationType.NotSet)
         {
             var url = $"{Core.ApiRoot}/api/EngagementModule/GetChildJourneysByEntityId?id={entityId}";
             url = Core.ApplySerializationToUrl(url, serializationType);
-            var itemsTask = await Core.ExecuteGet<List<ChildJourney>?>(url, outageChecks, serializationType);
-            return itemsTask is not null ? itemsTask : new List<ChildJourney>();
+            return await Core.ExecuteGet<List<ChildJourney>?>(url, outageChecks, serializationType)
+                ?? new List<ChildJourney>();
         }
     }
 }
