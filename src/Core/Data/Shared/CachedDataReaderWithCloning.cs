@@ -251,7 +251,7 @@ namespace Engage.Core.Data.Shared
             get
             {
                 // A zero duration turns caching off just as IsCacheOn = false does.
-                return IsCacheOn && CacheDuration != TimeSpan.FromSeconds(0);
+                return IsCacheOn && CacheDuration != TimeSpan.Zero;
             }
         }
         public List<TModel?> GetCachedModels()

@@ -242,7 +242,7 @@ namespace Engage.Core.Data.Shared
             {
                 processedOrderBy.Add(new OrderingConfiguration<TModel>()
                 {
-                    Expression = (Expression<Func<TModel, object>>)(m => ((IGloballyUnique)m).Id),
+                    Expression = m => m.Id,
                 });
             }
             var results = (await this.GetFilteredAsync(predicate)).OrderBy(processedOrderBy);

@@ -13,14 +13,12 @@ public static class SFRepos
 {
     public static Task<OperationResult<TModel>> AddOrUpdateAsync<TModel>(TModel model) where TModel : IGloballyUnique, IVersionable
     {
-        // The cast requires the repository to also implement IDataWriter; if it does not, this
-        // throws InvalidCastException at the call site.
-        return ((IDataWriter<TModel>)GetOrCreateRepo<TModel>()).AddOrUpdateAsync(model);
+        return GetOrCreateRepo<TModel>().AddOrUpdateAsync(model);
     }
 
     public static Task<OperationResult<TModel>> DeleteAsync<TModel>(System.Guid id) where TModel : IGloballyUnique, IVersionable
     {
-        return ((IDataDeleter<TModel>)GetOrCreateRepo<TModel>()).DeleteAsync(id);
+        return GetOrCreateRepo<TModel>().DeleteAsync(id);
     }
 
     public static Task<OperationResult<TModel>> DeleteAsync<TModel>(TModel model) where TModel : IGloballyUnique, IVersionable
@@ -32,7 +30,7 @@ public static class SFRepos
     {
         // ToList copies the result, so callers can modify the returned list without touching the
         // repository's own collection.
-        return (await ((IDataReader<TModel>)GetOrCreateRepo<TModel>()).GetAllAsync()).ToList();
+        return (await GetOrCreateRepo<TModel>().GetAllAsync()).ToList();
     }
 
     public static Task<TModel> GetAsync<TModel>(System.Guid id, bool shouldUseCacheForIndividualGet = false) where TModel : IGloballyUnique, IVersionable
@@ -52,7 +50,7 @@ public static class SFRepos
 
     public static async Task<List<TModel>> GetFilteredAsync<TModel>(System.Linq.Expressions.Expression<System.Func<TModel, bool>> predicate) where TModel : IGloballyUnique, IVersionable
     {
-        return (await ((IFilterableDataReader<TModel>)GetOrCreateRepo<TModel>()).GetFilteredAsync(predicate)).ToList();
+        return (await GetOrCreateRepo<TModel>().GetFilteredAsync(predicate)).ToList();
     }
 
     public static Task<PageResult<TModel>> GetPageAsync<TModel>(
@@ -61,7 +59,7 @@ public static class SFRepos
         int pageSize = 0,
         int pageNumber = 0) where TModel : IGloballyUnique, IVersionable
     {
-        return ((IFilterableDataReader<TModel>)GetOrCreateRepo<TModel>()).GetPageAsync(predicate, orderBy, pageSize, pageNumber);
+        return GetOrCreateRepo<TModel>().GetPageAsync(predicate, orderBy, pageSize, pageNumber);
     }
 
     /// <summary>
@@ -144,8 +142,7 @@ public static class SFRepos
     }
 
     /// <summary>
-    /// The direct cast assumes every registered repository implements ICacheControl and throws if
-    /// one does not. It returns null only when the type is not registered.
+    /// Returns null only when the type is not registered.
     /// </summary>
     public static ICacheControl? GetCacheControl(System.Type modelType)
     {
@@ -153,7 +150,7 @@ public static class SFRepos
         {
             if (iCacheControl != null)
             {
-                return (ICacheControl)iCacheControl;
+                return iCacheControl;
             }
         }
 
@@ -166,7 +163,7 @@ public static class SFRepos
         {
             if (dataCache != null)
             {
-                return (IDataCache)dataCache;
+                return dataCache;
             }
         }
 
@@ -211,7 +208,7 @@ public static class SFRepos
 
     public static void ClearCache<TModel>() where TModel : IGloballyUnique, IVersionable
     {
-        ((IDataCache)GetOrCreateRepo<TModel>()).ClearCache();
+        GetOrCreateRepo<TModel>().ClearCache();
     }
 
     /// <summary>
